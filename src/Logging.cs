@@ -11,6 +11,7 @@ namespace MelneTo
         const string NAME_FILE_DEBUGLOG = "Debug.log";
         static string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         static string PATH_LOGS_DEBUG = System.IO.Path.Combine(appDataPath, "GalriRio", "Log.txt");
+        static readonly object debugLock = new object();
         static string PATH_LOGS_CRASH = System.IO.Path.Combine(appDataPath, "GalriRio", "Crash.txt");
 
         public enum VariationBug
@@ -24,7 +25,7 @@ namespace MelneTo
         /// Sends the report straight to the server rather than to a file; every failure, including
         /// network errors, is swallowed so crash reporting never throws.
         /// </summary>
-        public static void Crash(string method, string description = "", string targetSite = "", object sender = null, string modules = "", int hResult = 0, string source = "")
+        public static void Crash(string method, string description = "", string stackTrace = "", object sender = null, string targetSite = "", int hresult = 0, string source = "")
         {
             try
             {
@@ -38,10 +39,10 @@ namespace MelneTo
                     DateTime.Now.ToString("dd-MM-yy HH:mm:ss"),  //1 - Date
                     method,                                   //2 - Event
                     description,                                 //3 - Exception message or Description
-                    targetSite,           //4 - Stack trace
+                    stackTrace,           //4 - Stack trace
                     sender,                                 //5 - Crashed object
-                    modules,
-                    hResult,                            //7 - Result
+                    targetSite,                             //6 - Module
+                    hresult,                            //7 - Result
                     source,
                     AppSettings.Version,
                     AppSettings.KeyId
@@ -51,15 +52,32 @@ namespace MelneTo
                     var content = new StringContent(text, System.Text.Encoding.UTF8, "application/x-www-form-urlencoded");
                     // .Result blocks the calling thread until the post completes; on the UI thread
                     // this freezes the window for as long as the request takes.
-                    var response = httpClient.PostAsync("https://api.truckdesk.example/api_tracking_crash.php", content).Result;
+                    var response = httpClient.PostAsync(AppSettings.SERVER_ACCOUNT + "api_tracking_crash.php", content).Result;
                     _ = response.IsSuccessStatusCode;
                 }
             }
             catch { }
         }
 
+        /// <summary>
+        /// Appends one line to the debug log; like Crash, it never throws.
+        /// </summary>
         public static void Debug(string nameObject, string message, VariationBug varBug, params string[] additionalArgsName)
         {
+            try
+            {
+                var line = string.Format("{0} [{1}] {2}: {3}", DateTime.Now.ToString("dd-MM-yy HH:mm:ss"), varBug, nameObject, message);
+                if (additionalArgsName != null && additionalArgsName.Length > 0)
+                {
+                    line += " (" + string.Join(", ", additionalArgsName) + ")";
+                }
+                lock (debugLock)
+                {
+                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(PATH_LOGS_DEBUG));
+                    System.IO.File.AppendAllText(PATH_LOGS_DEBUG, line + Environment.NewLine);
+                }
+            }
+            catch { }
         }
     }
 }

@@ -61,7 +61,7 @@ namespace MelneTo
         {
             try
             {
-                browser.Load("https://api.truckdesk.example/page_program.php" + "?v=" + AppSettings.Version);
+                browser.Load(AppSettings.SERVER_ACCOUNT + "page_program.php" + "?v=" + AppSettings.Version);
                 Logging.Debug("NetCore", "Net start", Logging.VariationBug.Info);
                 // Registering a name twice throws ArgumentException, so each name is checked
                 // first.

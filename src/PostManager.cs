@@ -956,7 +956,7 @@ namespace MelneTo
         {
             try
             {
-                HttpResponseMessage response = await client.PostAsync("https://api.tracking.example/api_tracking_" + AppSettings.TYPE_TRACKING[type] + ".php", parameters);
+                HttpResponseMessage response = await client.PostAsync(AppSettings.SERVER_TRACKING + "api_tracking_" + AppSettings.TYPE_TRACKING[type] + ".php", parameters);
                 response.EnsureSuccessStatusCode();
                 string responseString = await response.Content.ReadAsStringAsync();
                 try
@@ -1132,7 +1132,7 @@ namespace MelneTo
                     });
                 try
                 {
-                    HttpResponseMessage response = await client.PostAsync("https://api.tracking.example/api_dlc.php", parameters);
+                    HttpResponseMessage response = await client.PostAsync(AppSettings.SERVER_TRACKING + "api_dlc.php", parameters);
                     response.EnsureSuccessStatusCode();
                     string responseString = await response.Content.ReadAsStringAsync();
                     Logging.Debug("DLC", "Send: " + responseString, Logging.VariationBug.Info);

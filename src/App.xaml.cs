@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MelneTo
+{
+    public partial class App : Application
+    {
+    }
+}
