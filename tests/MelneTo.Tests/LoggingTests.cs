@@ -31,7 +31,8 @@ namespace MelneTo.Tests
                 AppSettings.SERVER_ACCOUNT = server.Url;
                 Logging.Crash("Tracking:test", "boom", "Void Send()", null, "MelneTo.dll", 5, "MelneTo");
 
-                var (path, body) = server.Requests.Take();
+                Assert.True(server.Requests.TryTake(out var request, 5000));
+                var (path, body) = request;
                 Assert.Equal("/api_tracking_crash.php", path);
                 Assert.Contains("USER: " + AppSettings.KeyId + "\n", body);
                 Assert.Contains("VERSION: MelneTo." + AppSettings.Version + "\n", body);
