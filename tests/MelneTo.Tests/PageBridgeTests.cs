@@ -8,6 +8,22 @@ namespace MelneTo.Tests
 {
     public class PageBridgeTests
     {
+        private static async Task<List<double>> DownloadRecordingProgress(string url)
+        {
+            var progress = new List<double>();
+            void Record(object sender, double percent) => progress.Add(percent);
+            DownloadManager.ProgressUpdated += Record;
+            try
+            {
+                await DownloadManager.DownloadFileAsync(url);
+            }
+            finally
+            {
+                DownloadManager.ProgressUpdated -= Record;
+            }
+            return progress;
+        }
+
         [Fact]
         public void SignIn_StoresTheKeyAndOverlaySettings()
         {
@@ -25,17 +41,7 @@ namespace MelneTo.Tests
             byte[] installer = Enumerable.Range(0, 600000).Select(i => (byte)(i * 7)).ToArray();
             using var server = new LocalServer(path => (200, installer));
             string opened = RecordingOpener.Install();
-            var progress = new List<double>();
-            void Record(object sender, double percent) => progress.Add(percent);
-            DownloadManager.ProgressUpdated += Record;
-            try
-            {
-                await DownloadManager.DownloadFileAsync(server.Url + "MelneToSetup.bin");
-            }
-            finally
-            {
-                DownloadManager.ProgressUpdated -= Record;
-            }
+            List<double> progress = await DownloadRecordingProgress(server.Url + "MelneToSetup.bin");
 
             string saved = Path.Combine(Path.GetTempPath(), "MelneToSetup.bin");
             Assert.Equal(installer, File.ReadAllBytes(saved));
@@ -51,17 +57,7 @@ namespace MelneTo.Tests
         {
             using var server = new LocalServer(path => (404, new byte[0]));
             AppSettings.SERVER_ACCOUNT = server.Url;
-            var progress = new List<double>();
-            void Record(object sender, double percent) => progress.Add(percent);
-            DownloadManager.ProgressUpdated += Record;
-            try
-            {
-                await DownloadManager.DownloadFileAsync(server.Url + "missing.bin");
-            }
-            finally
-            {
-                DownloadManager.ProgressUpdated -= Record;
-            }
+            List<double> progress = await DownloadRecordingProgress(server.Url + "missing.bin");
 
             Assert.DoesNotContain(100.0, progress);
             Assert.Contains(server.Requests.ToArray(), r => r.Path == "/api_tracking_crash.php");
