@@ -398,9 +398,9 @@ namespace MelneTo
             }
             catch (Exception ex)
             {
-                // The original exception is replaced by one that keeps only its message, so its
-                // type and stack trace are lost to the caller.
-                throw new Exception("Ошибка при обработке файла .acf: " + ex.Message);
+                // Rethrown as an IOException, which GetFilesTelemetry catches, with the original
+                // kept as its inner exception.
+                throw new IOException("Ошибка при обработке файла .acf: " + ex.Message, ex);
             }
         }
     }

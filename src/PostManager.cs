@@ -336,13 +336,17 @@ namespace MelneTo
                     {
 
                         long unixTickStart = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                        _data_teleport[unixTickStart] = new Dictionary<string, object>
-                    {
-                        { "X1", (int)CoordinateX },
-                        { "Y1", (int)CoordinateY },
-                        { "X2", (int)data.TruckValues.CurrentValues.PositionValue.Position.X },
-                        { "Y2", (int)data.TruckValues.CurrentValues.PositionValue.Position.Z }
-                    };
+                        // The timer thread serializes and empties this buffer, so both sides lock it.
+                        lock (_data_teleport)
+                        {
+                            _data_teleport[unixTickStart] = new Dictionary<string, object>
+                        {
+                            { "X1", (int)CoordinateX },
+                            { "Y1", (int)CoordinateY },
+                            { "X2", (int)data.TruckValues.CurrentValues.PositionValue.Position.X },
+                            { "Y2", (int)data.TruckValues.CurrentValues.PositionValue.Position.Z }
+                        };
+                        }
                     }
                 }
                 // Stored truncated to int. The next frame's jump check compares against these
@@ -399,8 +403,8 @@ namespace MelneTo
                 VersGame = data.GameVersion.Major + "." + data.GameVersion.Minor;
 
                 // One speed sample per updated frame. CalculateAvgSpeed averages and empties this
-                // list at each PostEvent.
-                _avg_speed.Add(CurSpeed);
+                // list at each PostEvent on the timer thread, so both sides lock it.
+                lock (_avg_speed) { _avg_speed.Add(CurSpeed); }
 
                 // The arrival notice fires once per job, when navigation reports between 500 and
                 // 2000 metres left with cargo attached. NotiEnd is cleared again at job start. The
@@ -812,7 +816,7 @@ namespace MelneTo
                     ErrSend = 0;
                     Hash = CreateMD5Hash(CitySourceId + CityDestinationId + CompanySourceId + CompanyDestinationId + TIDCurrentCargo + CurrentTruckName + ForkliftType + CargoName);
                     _data.Clear();
-                    _data_teleport.Clear();
+                    lock (_data_teleport) { _data_teleport.Clear(); }
                     return new FormUrlEncodedContent(new[]
                     {
                         new KeyValuePair<string,string>("hash", Hash),
@@ -859,8 +863,12 @@ namespace MelneTo
                     _data.Clear();
                     // An empty teleport buffer sends an empty string instead of an empty JSON
                     // object.
-                    string telems = _data_teleport.Keys.Count == 0 ? string.Empty : JsonConvert.SerializeObject(_data_teleport, Formatting.Indented);
-                    _data_teleport.Clear();
+                    string telems;
+                    lock (_data_teleport)
+                    {
+                        telems = _data_teleport.Keys.Count == 0 ? string.Empty : JsonConvert.SerializeObject(_data_teleport, Formatting.Indented);
+                        _data_teleport.Clear();
+                    }
                     if (Odometr > 0) { xMileage = Mileage - Odometr; } else { xMileage = 0; }
                     Odometr = Mileage;
                     return new FormUrlEncodedContent(new[] {
@@ -908,8 +916,12 @@ namespace MelneTo
                 case 4://JOB DELIVERED
                     string jsonEndArray = JsonConvert.SerializeObject(_data, Formatting.Indented);
                     _data.Clear();
-                    string telemJ = _data_teleport.Keys.Count == 0 ? string.Empty : JsonConvert.SerializeObject(_data_teleport, Formatting.Indented);
-                    _data_teleport.Clear();
+                    string telemJ;
+                    lock (_data_teleport)
+                    {
+                        telemJ = _data_teleport.Keys.Count == 0 ? string.Empty : JsonConvert.SerializeObject(_data_teleport, Formatting.Indented);
+                        _data_teleport.Clear();
+                    }
                     if (Odometr > 0) { xMileage = Mileage - Odometr; } else { xMileage = 0; }
                     Odometr = Mileage;
                     // NotDamageError is 1 only when no wheel damage was seen during the job.
@@ -1062,12 +1074,15 @@ namespace MelneTo
         /// </summary>
         public double CalculateAvgSpeed()
         {
-            if (_avg_speed.Count == 0) { return 0; }
-            double avgSum = 0;
-            foreach (double speedVar in _avg_speed) { avgSum += speedVar; }
-            double avgSpeed = Math.Round(avgSum / _avg_speed.Count);
-            _avg_speed.Clear();
-            return avgSpeed;
+            lock (_avg_speed)
+            {
+                if (_avg_speed.Count == 0) { return 0; }
+                double avgSum = 0;
+                foreach (double speedVar in _avg_speed) { avgSum += speedVar; }
+                double avgSpeed = Math.Round(avgSum / _avg_speed.Count);
+                _avg_speed.Clear();
+                return avgSpeed;
+            }
 
         }
 
