@@ -1,5 +1,5 @@
-// Stand-in for CefSharp's WPF browser control (the Chromium engine is not rebuilt here): it renders
-// nothing and runs no script, but keeps the address it is given and the objects bound for the page.
+// Stand-in for CefSharp's WPF browser control (the Chromium engine is not rebuilt here): it loads
+// and renders nothing and runs no script, but keeps the objects bound for the page.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -19,11 +19,8 @@ namespace CefSharp.Wpf
 
         public IContextMenuHandler MenuHandler { get; set; }
 
-        public string Address { get; private set; }
-
         public void Load(string url)
         {
-            Address = url;
         }
 
         public Task EvaluateScriptAsync(string script)
