@@ -835,7 +835,7 @@ namespace MelneTo
                         new KeyValuePair<string,string>("CompanyDestinationId", CompanyDestinationId),
                         new KeyValuePair<string,string>("CargoName", CargoName),
                         new KeyValuePair<string,string>("MassCargo", MassCargo.ToString()),
-                        new KeyValuePair<string,string>("VersProgram", "14"),
+                        new KeyValuePair<string,string>("VersProgram", AppSettings.Version),
                         new KeyValuePair<string,string>("IsSpecialCargo", IsSpecialCargo.ToString()),
                         new KeyValuePair<string,string>("CompanySource", CompanySource),
                         new KeyValuePair<string,string>("CompanyDestination", CompanyDestination),
@@ -880,7 +880,7 @@ namespace MelneTo
                         new KeyValuePair<string, string>("attM", Mileage_att.ToString()),
                         new KeyValuePair<string, string>("D", Damage.ToString()),
                         new KeyValuePair<string, string>("F", FuelRate.ToString()),
-                        new KeyValuePair<string, string>("V", "14"),
+                        new KeyValuePair<string, string>("V", AppSettings.Version),
                         new KeyValuePair<string, string>("X", CoordinateX.ToString()),
                         new KeyValuePair<string, string>("Y", CoordinateY.ToString()),
                         new KeyValuePair<string, string>("XYArr", compressedBase64ArrayJson),
@@ -897,7 +897,7 @@ namespace MelneTo
                         new KeyValuePair<string, string>("UserKeyId", AppSettings.KeyId),
                         new KeyValuePair<string, string>("Damage", Damage.ToString()),
                         new KeyValuePair<string, string>("SpeedErr", ErrCurSpeed.ToString()),
-                        new KeyValuePair<string, string>("VersProgram", "14"),
+                        new KeyValuePair<string, string>("VersProgram", AppSettings.Version),
                         new KeyValuePair<string, string>("CoordinateX", CoordinateX.ToString()),
                         new KeyValuePair<string, string>("CoordinateY", CoordinateY.ToString())
                     });
@@ -909,7 +909,7 @@ namespace MelneTo
                         new KeyValuePair<string, string>("UserKeyId", AppSettings.KeyId),
                         new KeyValuePair<string, string>("Mileage", Mileage.ToString()),
                         new KeyValuePair<string, string>("Damage", Damage.ToString()),
-                        new KeyValuePair<string, string>("VersProgram", "14"),
+                        new KeyValuePair<string, string>("VersProgram", AppSettings.Version),
                         new KeyValuePair<string, string>("CoordinateX", CoordinateX.ToString()),
                         new KeyValuePair<string, string>("CoordinateY", CoordinateY.ToString())
                     });
@@ -939,7 +939,7 @@ namespace MelneTo
                             new KeyValuePair<string, string>("Damage", Damage.ToString()),
                             new KeyValuePair<string, string>("FuelRate", FuelRate.ToString()),
                             new KeyValuePair<string, string>("MaxSpeed", MaxSpeed.ToString()),
-                            new KeyValuePair<string,string>("VersProgram", "14"),
+                            new KeyValuePair<string,string>("VersProgram", AppSettings.Version),
                             new KeyValuePair<string,string>("CurrentBaseDistance", CurrentBaseDistance.ToString()),
                             new KeyValuePair<string,string>("Exp", Exp.ToString()),
                             new KeyValuePair<string,string>("EarnedMoney", EarnedMoney.ToString()),
