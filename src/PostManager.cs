@@ -280,9 +280,9 @@ namespace MelneTo
                 CurSpeed = data.TruckValues.CurrentValues.DashboardValues.Speed.Kph;
                 // Speed limit in km/h: 107 when inGame is "Ats", 95 otherwise. Market values
                 // external_contracts and external_market are never checked.
-                int ks = 107; if (inGame != "Ats") { ks = 95; }
+                int speedLimit = 107; if (inGame != "Ats") { speedLimit = 95; }
                 // Once ErrCurSpeed reaches 3, no more violations are counted for this job.
-                if (ErrCurSpeed < 3 && CurSpeed > ks && AppSettings.Work && ForkliftType != "external_contracts" && ForkliftType != "external_market")
+                if (ErrCurSpeed < 3 && CurSpeed > speedLimit && AppSettings.Work && ForkliftType != "external_contracts" && ForkliftType != "external_market")
                 {
                     _ErrCurSpeed++;
                     // A violation is counted only after 13 consecutive updated frames above the
@@ -298,18 +298,18 @@ namespace MelneTo
                         {
                             if (AppSettings.overlay_sound == 0)
                             {
-                                SoundPlayer playerrror = new SoundPlayer(Properties.Resources._forklift_speedlimitt);
-                                playerrror.Play();
-                                playerrror.Dispose();
+                                SoundPlayer player = new SoundPlayer(Properties.Resources._forklift_speedlimitt);
+                                player.Play();
+                                player.Dispose();
                             }
                         }
                         else
                         {
                             if (AppSettings.overlay_sound == 0)
                             {
-                                SoundPlayer playerror = new SoundPlayer(Properties.Resources._forklift_speedlimitt_end);
-                                playerror.Play();
-                                playerror.Dispose();
+                                SoundPlayer player = new SoundPlayer(Properties.Resources._forklift_speedlimitt_end);
+                                player.Play();
+                                player.Dispose();
                             }
                         }
                         // The timer is paused first so the periodic post and BackSync do not run
@@ -416,9 +416,9 @@ namespace MelneTo
                     {
                         if (js_Conv_id > 0 || js_ContrVTC_long > 0 || js_Contr_long > 0)
                         {
-                            SoundPlayer playeend = new SoundPlayer(Properties.Resources._forklift_mileage_overfinish);
-                            playeend.Play();
-                            playeend.Dispose();
+                            SoundPlayer player = new SoundPlayer(Properties.Resources._forklift_mileage_overfinish);
+                            player.Play();
+                            player.Dispose();
                         }
                     }
                 }
@@ -440,9 +440,9 @@ namespace MelneTo
                     NotiAttach = false;
                     if (AppSettings.overlay_sound == 0)
                     {
-                        SoundPlayer playeach = new SoundPlayer(Properties.Resources._forklift_start);
-                        playeach.Play();
-                        playeach.Dispose();
+                        SoundPlayer player = new SoundPlayer(Properties.Resources._forklift_start);
+                        player.Play();
+                        player.Dispose();
                     }
                 }
             }
@@ -577,7 +577,7 @@ namespace MelneTo
                 // 1250, start 1000, js_Mileage_att 20 gives 230. Negative results are clamped to
                 // 0.
                 float Mileage_pod = Mileage - js_startOdometr - js_Mileage_att;
-                float overPer = 0f;
+                float distanceLeft = 0f;
                 int driveP = 0;
                 int conP = 0;
                 int conMR = 0;
@@ -585,18 +585,18 @@ namespace MelneTo
                 int contrVTCMR = 0;
                 int contrP = 0;
                 int contrMR = 0;
-                bool ex1 = false, ex2 = false, ex3 = false;
+                bool contrShown = false, contrVTCShown = false, convShown = false;
                 string convStr = "", contrMStr = "", contrVTCMStr = "";
                 if (Attached)
                 {
                     // A zero planned distance is replaced by 1 to avoid division by zero. The
                     // replaced value is also kept in the field.
                     if (CurrentBaseDistance == 0) { CurrentBaseDistance = 1; }
-                    overPer = NavigationDist / 1000f;
+                    distanceLeft = NavigationDist / 1000f;
                     // Route percentage from navigation. Example: base 500 km, NavigationDist
-                    // 100000 m gives overPer 100, and (500 - 100) / 500 * 100 = 80. The result is
+                    // 100000 m gives distanceLeft 100, and (500 - 100) / 500 * 100 = 80. The result is
                     // clamped to 1..100.
-                    driveP = MinMaxCalc(((CurrentBaseDistance - overPer) / CurrentBaseDistance) * 100);
+                    driveP = MinMaxCalc(((CurrentBaseDistance - distanceLeft) / CurrentBaseDistance) * 100);
                 }
                 if (Mileage_pod < 0) { Mileage_pod = 0; }
                 string mil = "км";
@@ -607,17 +607,17 @@ namespace MelneTo
                 {
                     mil = "миль";
                     fu = "гал";
-                    overPer = overPer / 1.609344f;
+                    distanceLeft = distanceLeft / 1.609344f;
                     Mileage_pod = Mileage_pod / 1.609344f;
                     lfuel = lfuel / 3.78541f;
                 }
-                if (overPer < 0) { overPer = 0; }
+                if (distanceLeft < 0) { distanceLeft = 0; }
                 if (lfuel < 0) { lfuel = 0; }
                 if (js_Conv_long > 0)
                 {
                     conP = MinMaxCalc(Mileage_pod / js_Conv_long * 100);
                     conMR = MinNullCalc(js_Conv_long - Mileage_pod);
-                    ex3 = true;
+                    convShown = true;
                     convStr = string.Format("       Конвой: {0} {1} {2}%", conMR, mil, conP);
                 }
                 // The VTC contract line is shown only while job damage stays within ContrVTC_damag
@@ -626,7 +626,7 @@ namespace MelneTo
                 {
                     contrVTCP = MinMaxCalc(Mileage_pod / js_ContrVTC_long * 100);
                     contrVTCMR = MinNullCalc(js_ContrVTC_long - Mileage_pod);
-                    ex2 = true;
+                    contrVTCShown = true;
                     contrVTCMStr = string.Format("       Контракт ВТК: {0} {1} {2}%", contrVTCMR, mil, contrVTCP);
                 }
                 if (js_Contr_long > 0 && js_ErrCurSpeed < 3)
@@ -637,7 +637,7 @@ namespace MelneTo
                     {
                         contrP = MinMaxCalc(Mileage_pod / js_Contr_long * 100);
                         contrMR = MinNullCalc(js_Contr_long - Mileage_pod);
-                        ex1 = true;
+                        contrShown = true;
                         contrMStr = string.Format("       Контракт: {0} {1} {2}%", contrMR, mil, contrP);
                     }
                 }
@@ -667,9 +667,9 @@ namespace MelneTo
                     TrailerDamageWheel = TrailerDamageWheel,
                     TIDCargo = TIDCurrentCargo,
                     Market = ForkliftType,
-                    drL = ex1,
-                    drV = ex2,
-                    con = ex3,
+                    drL = contrShown,
+                    drV = contrVTCShown,
+                    con = convShown,
                     contrP = contrP,
                     vtcP = contrVTCP,
                     conP = conP
@@ -691,7 +691,7 @@ namespace MelneTo
                     // The line shows cities, companies, kilometres left, route percent and any
                     // contract or convoy lines. Outside a tracked job the default text is shown
                     // and jobInfo stays empty.
-                    ovText = string.Format("Груз из {0}, {1} в {2}, {3}: {4} {5} {6}%{7}{8}{9}", CitySource, CompanySource, CityDestination, CompanyDestination, (int)overPer, mil, driveP, contrMStr, contrVTCMStr, convStr);
+                    ovText = string.Format("Груз из {0}, {1} в {2}, {3}: {4} {5} {6}%{7}{8}{9}", CitySource, CompanySource, CityDestination, CompanyDestination, (int)distanceLeft, mil, driveP, contrMStr, contrVTCMStr, convStr);
                     jobInfo = string.Format("Пробег: {0} {1}       Ущерб: {2} %       Расход: {3} {4}       Превышения: {5}", (int)Mileage_pod, mil, js_Damage, ((int)lfuel), fu, js_ErrCurSpeed);
                 }
                 _graphicsOverlay.SetOverlayText(ovText, jobInfo);
@@ -750,27 +750,27 @@ namespace MelneTo
             {
                 if (type == 0)
                 {
-                    SoundPlayer playera = new SoundPlayer(Properties.Resources._fork_prov_internet);
-                    playera.Play();
-                    playera.Dispose();
+                    SoundPlayer player = new SoundPlayer(Properties.Resources._fork_prov_internet);
+                    player.Play();
+                    player.Dispose();
                 }
                 else if (type == 1)
                 {
-                    SoundPlayer playerror = new SoundPlayer(Properties.Resources._fork_error);
-                    playerror.Play();
-                    playerror.Dispose();
+                    SoundPlayer player = new SoundPlayer(Properties.Resources._fork_error);
+                    player.Play();
+                    player.Dispose();
                 }
                 else if (type == 2)
                 {
-                    SoundPlayer playerd = new SoundPlayer(Properties.Resources._fork_damag);
-                    playerd.Play();
-                    playerd.Dispose();
+                    SoundPlayer player = new SoundPlayer(Properties.Resources._fork_damag);
+                    player.Play();
+                    player.Dispose();
                 }
                 else if (type == 3)
                 {
-                    SoundPlayer playerconv = new SoundPlayer(Properties.Resources._fork_conv);
-                    playerconv.Play();
-                    playerconv.Dispose();
+                    SoundPlayer player = new SoundPlayer(Properties.Resources._fork_conv);
+                    player.Play();
+                    player.Dispose();
                 }
             }
         }
@@ -1047,12 +1047,12 @@ namespace MelneTo
                             case 3://EVENT CANCEL
                                 AppSettings.DateSend = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                                 NotiAttach = false;
-                                AppSettings.Work = false; if (AppSettings.overlay_sound == 0) { SoundPlayer playerc = new SoundPlayer(Properties.Resources._forklift_cancel); playerc.Play(); playerc.Dispose(); } Logging.Debug("Tracking (3 - refus)", "Request: " + responseString, Logging.VariationBug.Info);
+                                AppSettings.Work = false; if (AppSettings.overlay_sound == 0) { SoundPlayer player = new SoundPlayer(Properties.Resources._forklift_cancel); player.Play(); player.Dispose(); } Logging.Debug("Tracking (3 - refus)", "Request: " + responseString, Logging.VariationBug.Info);
                                 break;
                             case 4://EVENT SUCCESS END
                                 AppSettings.DateSend = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                                 NotiAttach = false;
-                                AppSettings.Work = false; if (AppSettings.overlay_sound == 0) { SoundPlayer playere = new SoundPlayer(Properties.Resources._forklift_finish); playere.Play(); playere.Dispose(); } Logging.Debug("Tracking (4 - delivery)", "Request: " + responseString, Logging.VariationBug.Info);
+                                AppSettings.Work = false; if (AppSettings.overlay_sound == 0) { SoundPlayer player = new SoundPlayer(Properties.Resources._forklift_finish); player.Play(); player.Dispose(); } Logging.Debug("Tracking (4 - delivery)", "Request: " + responseString, Logging.VariationBug.Info);
                                 break;
                         }
                         // The server's attOdometr now carries unattached distance, so the local
