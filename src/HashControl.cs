@@ -199,7 +199,7 @@ namespace MelneTo
             if (File.Exists(libraryFoldersPath))
             {
                 string[] lines = File.ReadAllLines(libraryFoldersPath);
-                string dispatch_path = "";
+                string libraryPath = "";
                 for (var i = 0; i < lines.Length; i++)
                 {
                     if (lines[i].Contains("\"path\""))
@@ -209,7 +209,7 @@ namespace MelneTo
                         // "", path, tab run, value, so index 3 is the folder. Apps listed later
                         // are tied to the most recent "path" line, so the order of the file
                         // matters.
-                        dispatch_path = parts[3];
+                        libraryPath = parts[3];
                     }
 
                     if (lines[i].Contains("\"apps\""))
@@ -230,17 +230,17 @@ namespace MelneTo
                                     // Builds e.g. D:\\SteamLibrary\steamapps\common\American Truck
                                     // Simulator\bin\win_x64\plugins, and NormalizePath collapses
                                     // the doubled backslashes kept from the VDF escaping.
-                                    AppSettings.GAME_PATH[1] = NormalizePath(string.Format("{0}{1}{2}{3}", dispatch_path, @"\steamapps\common\", "American Truck Simulator", @"\bin\win_x64\plugins"));
+                                    AppSettings.GAME_PATH[1] = NormalizePath(string.Format("{0}{1}{2}{3}", libraryPath, @"\steamapps\common\", "American Truck Simulator", @"\bin\win_x64\plugins"));
                                     // The manifest folder is remembered separately because
                                     // CheckAppManifest looks in the library that holds the game,
                                     // not only in the main Steam folder.
-                                    AppSettings.GAME_PATH_APPMANIFEST[0] = NormalizePath(string.Format("{0}{1}", dispatch_path, @"\steamapps\"));
+                                    AppSettings.GAME_PATH_APPMANIFEST[0] = NormalizePath(string.Format("{0}{1}", libraryPath, @"\steamapps\"));
                                     Logging.Debug("Game", "ATS: " + AppSettings.GAME_PATH[1], Logging.VariationBug.Info);
                                 }
                                 else if (appId == "227300") // ETS
                                 {
-                                    AppSettings.GAME_PATH[2] = NormalizePath(string.Format("{0}{1}{2}{3}", dispatch_path, @"\steamapps\common\", "Euro Truck Simulator 2", @"\bin\win_x64\plugins"));
-                                    AppSettings.GAME_PATH_APPMANIFEST[1] = NormalizePath(string.Format("{0}{1}", dispatch_path, @"\steamapps\"));
+                                    AppSettings.GAME_PATH[2] = NormalizePath(string.Format("{0}{1}{2}{3}", libraryPath, @"\steamapps\common\", "Euro Truck Simulator 2", @"\bin\win_x64\plugins"));
+                                    AppSettings.GAME_PATH_APPMANIFEST[1] = NormalizePath(string.Format("{0}{1}", libraryPath, @"\steamapps\"));
                                     Logging.Debug("Game", "ETS: " + AppSettings.GAME_PATH[2], Logging.VariationBug.Info);
                                 }
                             }
@@ -323,29 +323,29 @@ namespace MelneTo
         /// </summary>
         public static string CheckAppManifest(int game_id)
         {
-            string libraryFoldersPathOld = Path.Combine(Path.Combine(AppSettings.GAME_PATH[0], "steamapps"), "appmanifest_" + game_id.ToString() + ".acf");
-            string str = "";
+            string steamManifestPath = Path.Combine(Path.Combine(AppSettings.GAME_PATH[0], "steamapps"), "appmanifest_" + game_id.ToString() + ".acf");
+            string manifestFolder = "";
             switch (game_id)
             {
                 case 227300:
-                    str = AppSettings.GAME_PATH_APPMANIFEST[1];
+                    manifestFolder = AppSettings.GAME_PATH_APPMANIFEST[1];
                     break;
                 case 270880:
-                    str = AppSettings.GAME_PATH_APPMANIFEST[0];
+                    manifestFolder = AppSettings.GAME_PATH_APPMANIFEST[0];
                     break;
             }
-            // When the game's manifest folder is unset, str stays "" and Path.Combine returns just
-            // the file name, resolved against the working directory.
-            string libraryFoldersPath = Path.Combine(str, "appmanifest_" + game_id.ToString() + ".acf");
-            if (File.Exists(libraryFoldersPath))
+            // When the game's manifest folder is unset, manifestFolder stays "" and Path.Combine
+            // returns just the file name, resolved against the working directory.
+            string manifestPath = Path.Combine(manifestFolder, "appmanifest_" + game_id.ToString() + ".acf");
+            if (File.Exists(manifestPath))
             {
-                return ConvertAcfToJson(libraryFoldersPath);
+                return ConvertAcfToJson(manifestPath);
             }
             else
             {
-                if (File.Exists(libraryFoldersPathOld))
+                if (File.Exists(steamManifestPath))
                 {
-                    return ConvertAcfToJson(libraryFoldersPathOld);
+                    return ConvertAcfToJson(steamManifestPath);
                 }
                 else
                 {
