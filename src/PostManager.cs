@@ -594,8 +594,8 @@ namespace MelneTo
                     if (CurrentBaseDistance == 0) { CurrentBaseDistance = 1; }
                     distanceLeft = NavigationDist / 1000f;
                     // Route percentage from navigation. Example: base 500 km, NavigationDist
-                    // 100000 m gives distanceLeft 100, and (500 - 100) / 500 * 100 = 80. The result is
-                    // clamped to 1..100.
+                    // 100000 m gives distanceLeft 100, and (500 - 100) / 500 * 100 = 80. The result
+                    // is clamped to 1..100.
                     driveP = MinMaxCalc(((CurrentBaseDistance - distanceLeft) / CurrentBaseDistance) * 100);
                 }
                 if (Mileage_pod < 0) { Mileage_pod = 0; }
@@ -677,11 +677,11 @@ namespace MelneTo
                 // Calls the page's BackSync function with the state serialized as a JSON object
                 // literal.
                 string script = "BackSync(" + dataSync + ");";
-                Application.Current.Dispatcher.Invoke(new Action(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     var wnd = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                     wnd?.browser.ExecuteScriptAsync(script);
-                }));
+                });
 
                 //-----OVERLAY------------------- Name job, Distance, bar, fuel, damage
                 string ovText = "Свободен как ветер";
@@ -692,7 +692,7 @@ namespace MelneTo
                     // contract or convoy lines. Outside a tracked job the default text is shown
                     // and jobInfo stays empty.
                     ovText = string.Format("Груз из {0}, {1} в {2}, {3}: {4} {5} {6}%{7}{8}{9}", CitySource, CompanySource, CityDestination, CompanyDestination, (int)distanceLeft, mil, driveP, contrMStr, contrVTCMStr, convStr);
-                    jobInfo = string.Format("Пробег: {0} {1}       Ущерб: {2} %       Расход: {3} {4}       Превышения: {5}", (int)Mileage_pod, mil, js_Damage, ((int)lfuel), fu, js_ErrCurSpeed);
+                    jobInfo = string.Format("Пробег: {0} {1}       Ущерб: {2} %       Расход: {3} {4}       Превышения: {5}", (int)Mileage_pod, mil, js_Damage, (int)lfuel, fu, js_ErrCurSpeed);
                 }
                 _graphicsOverlay.SetOverlayText(ovText, jobInfo);
             }
@@ -1119,11 +1119,11 @@ namespace MelneTo
                 _timer = null;
             }
 
-            Application.Current.Dispatcher.Invoke(new Action(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 var wnd = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                 wnd?.BrowserClose();
-            }));
+            });
         }
 
         public static async Task SendPostDlc(string _dlcEts2, string _dlcAts)
