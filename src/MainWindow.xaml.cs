@@ -108,8 +108,7 @@ namespace MelneTo
 
         private void Browser_JavascriptMessageReceived(object sender, JavascriptMessageReceivedEventArgs e)
         {
-            var clickedText = e.Message.ToString();
-            navManager.HandleClickedLink(clickedText);
+            navManager.HandleClickedLink(e.Message.ToString());
         }
 
         /// <summary>

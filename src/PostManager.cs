@@ -739,8 +739,7 @@ namespace MelneTo
         {
             if (AppSettings.KeyId != "0")
             {
-                FormUrlEncodedContent parameters = CreateParameters(type);
-                await SendPostRequest(type, parameters);
+                await SendPostRequest(type, CreateParameters(type));
             }
         }
         //0 - true, 1 - error, 2 - damag, 3 - new cargo
