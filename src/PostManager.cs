@@ -340,12 +340,12 @@ namespace MelneTo
                         lock (_data_teleport)
                         {
                             _data_teleport[unixTickStart] = new Dictionary<string, object>
-                        {
-                            { "X1", (int)CoordinateX },
-                            { "Y1", (int)CoordinateY },
-                            { "X2", (int)data.TruckValues.CurrentValues.PositionValue.Position.X },
-                            { "Y2", (int)data.TruckValues.CurrentValues.PositionValue.Position.Z }
-                        };
+                            {
+                                { "X1", (int)CoordinateX },
+                                { "Y1", (int)CoordinateY },
+                                { "X2", (int)data.TruckValues.CurrentValues.PositionValue.Position.X },
+                                { "Y2", (int)data.TruckValues.CurrentValues.PositionValue.Position.Z }
+                            };
                         }
                     }
                 }
